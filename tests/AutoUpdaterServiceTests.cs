@@ -60,6 +60,9 @@ public class AutoUpdaterServiceTests
         Assert.Equal(100, progress.Values.Last());
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.DownloadUpdateAsync(
             new UpdateInfo("9.9.9", "", "http://updates.test/files/p.zip", Sha, false), progress));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.DownloadUpdateAsync(
+            new UpdateInfo("9.9.9/win", "", "/files/p.zip", Sha, false), progress));
+        Assert.Single(handler.Requests);
     }
 
     [Fact]

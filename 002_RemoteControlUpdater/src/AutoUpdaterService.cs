@@ -108,8 +108,12 @@ public sealed class AutoUpdaterService
         if (!string.Equals(new Uri(url).Scheme, "https", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Refusing to download an update over a non-HTTPS channel.");
         // The same product and version always map to the same temp path, which FileMode.Create
-        // overwrites.
-        var targetPath = Path.Combine(Path.GetTempPath(), _product + "-" + update.Version + ".zip");
+        // overwrites. The version comes from the server, so a name that is not a plain file name
+        // is refused rather than written outside the temp folder.
+        var fileName = _product + "-" + update.Version + ".zip";
+        if (Path.GetFileName(fileName) != fileName)
+            throw new InvalidOperationException("Refusing an update whose version is not a plain file name.");
+        var targetPath = Path.Combine(Path.GetTempPath(), fileName);
         using var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         var total = resp.Content.Headers.ContentLength ?? -1;
