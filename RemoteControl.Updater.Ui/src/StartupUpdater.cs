@@ -40,7 +40,6 @@ internal sealed class UpdateDialog : Form
         StartPosition = FormStartPosition.CenterScreen;
         MinimizeBox = MaximizeBox = ControlBox = false;
         ShowInTaskbar = false;
-        // Existing comment says why; it stays hidden until an update is found.
         Opacity = 0; // bis bekannt ist, dass es etwas zu tun gibt, wird der Dialog nicht sichtbar
 
         _label = new Label
